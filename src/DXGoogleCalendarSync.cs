@@ -211,7 +211,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			SynchronizationState syncState = null;
 			try {
 				// The reader neither processes DTDs nor fetches external resources.
-				XmlReaderSettings readerSettings = new XmlReaderSettings() { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
+				XmlReaderSettings readerSettings = new XmlReaderSettings() { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null, IgnoreWhitespace = true };
 				using(XmlReader reader = XmlReader.Create(stream, readerSettings)) {
 					syncState = xmlSerializer.Deserialize(reader) as SynchronizationState;
 				}
