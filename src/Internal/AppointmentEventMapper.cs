@@ -72,6 +72,9 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 			else if (apt.Type == AppointmentType.Exception && ev.Status == "confirmed") {
 				((IInternalAppointment)apt).SetTypeCore(AppointmentType.OccurrenceInfo);
 			}
+			else if (apt.Type == AppointmentType.OccurrenceInfo && ev.Status == "cancelled") {
+				((IInternalAppointment)apt).SetTypeCore(AppointmentType.Exception);
+			}
 
 			// The id and ETag are written last, after the content, and are also written for
 			// cancelled events.

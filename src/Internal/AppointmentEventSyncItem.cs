@@ -85,8 +85,9 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 			foreach (var exception in this.Exceptions) {
 				Event gEvent = exception.Event;
 				gEvent = EventHelper.IsExceptionDateEvent(gEvent) ? gEvent : getEvent(gEvent.Id);
-				// The occurrence's stored version tag is set from the fetched event.
+				// The occurrence's stored version tag and its pair are set from the fetched event.
 				exception.Appointment.SetSyncTag(optionsContext, gEvent.ETag);
+				exception.Event = gEvent;
 			}
 		}
 	}

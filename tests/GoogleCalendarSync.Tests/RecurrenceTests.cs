@@ -10,7 +10,10 @@ namespace GoogleCalendarSync.Tests {
 		static readonly DateTime Monday = Calendar.Day;
 
 		static Event Instance(Event series, DateTime originalStart) {
-			return new Event() { RecurringEventId = series.Id, OriginalStartTime = new EventDateTime() { DateTime = originalStart } };
+			Event instance = Calendar.NewEvent(series.Summary, originalStart);
+			instance.RecurringEventId = series.Id;
+			instance.OriginalStartTime = new EventDateTime() { DateTime = originalStart };
+			return instance;
 		}
 
 		[Fact]
@@ -59,6 +62,31 @@ namespace GoogleCalendarSync.Tests {
 			calendar.Sync.Synchronize();
 			Assert.Equal(tags, calendar.Events.Select(x => x.ETag));
 			Assert.Equal(local, calendar.Appointments.SelectMany(x => x.GetExceptions().Prepend(x)).Select(x => (x.Type, x.Subject, x.Start, Calendar.SyncTag(x))));
+		}
+
+		[Fact]
+		public void SeriesChangesOnEitherSideSettleInOneSync() {
+			Calendar calendar = new Calendar();
+			Event series = Calendar.NewEvent("Series", Monday);
+			series.Recurrence = new List<string>() { "RRULE:FREQ=DAILY;COUNT=3" };
+			series = calendar.Insert(series);
+			Event changed = Instance(series, Monday.AddDays(1));
+			changed.Summary = "Changed";
+			changed = calendar.Insert(changed);
+			calendar.Sync.Synchronize();
+			Appointment pattern = calendar.Find("Series");
+
+			pattern.Subject = "Series local";
+			calendar.Sync.Synchronize();
+			Assert.Equal(calendar.Get(changed.Id).ETag, Calendar.SyncTag(pattern.FindException(1)));
+
+			Event cancelled = calendar.Get(changed.Id);
+			cancelled.Status = "cancelled";
+			calendar.Update(cancelled);
+			calendar.Sync.Synchronize();
+			calendar.Sync.Synchronize();
+			Assert.Equal(AppointmentType.DeletedOccurrence, pattern.FindException(1).Type);
+			Assert.Equal("cancelled", calendar.Get(changed.Id).Status);
 		}
 	}
 }
