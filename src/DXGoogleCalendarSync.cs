@@ -639,6 +639,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			if(apEv.AppointmentClone != null && !string.IsNullOrEmpty(gEvent.RecurringEventId)) {
 				Appointment pattern = patternCache[gEvent.RecurringEventId]?.Appointment;
 				int occurrenceIndex = EventHelper.CalcChangeOccurrenceIndex(pattern, gEvent, TimeZoneEngine);
+				if(occurrenceIndex < 0)
+					return;
 
 				AppointmentType type = gEvent.Status == "cancelled" ? AppointmentType.DeletedOccurrence : AppointmentType.ChangedOccurrence;
 				Appointment ex = pattern?.CreateException(type, occurrenceIndex);

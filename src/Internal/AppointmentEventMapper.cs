@@ -83,11 +83,12 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		}
 
 		/// <summary>
-		/// Non-pattern appointments keep their local reminders while overdue reminders are skipped.
+		/// While overdue reminders are skipped, a non-pattern appointment leaves out the offsets
+		/// whose alert is already past, as the comparer does, and takes the rest.
 		/// </summary>
 		static void AssignReminders(Appointment apt, Event ev, IStorageOptions optionsContext) {
-			if ((apt.Type != AppointmentType.Pattern) && optionsContext.SkipOverdueReminders)
-				return;
+			bool skipOverdue = (apt.Type != AppointmentType.Pattern) && optionsContext.SkipOverdueReminders;
+			DateTime nowTime = optionsContext.TimeZoneEngine.ToOperationTimeFromUtc(DateTime.UtcNow);
 
 			apt.Reminders.Clear();
 			Event.RemindersData evReminders = ev?.Reminders;
@@ -102,6 +103,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 				timeSpans = ev?.Reminders?.Overrides?.Where(x => x.Minutes != null)?.Select(x => TimeSpan.FromMinutes(x.Minutes.Value))?.ToList();
 			if (timeSpans?.Count > 0) {
 				foreach (TimeSpan span in timeSpans) {
+					if (skipOverdue && apt.Start - span < nowTime)
+						continue;
 					Reminder reminder = apt.CreateNewReminder();
 					reminder.TimeBeforeStart = span;
 					apt.Reminders.Add(reminder);

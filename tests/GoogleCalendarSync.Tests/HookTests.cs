@@ -75,19 +75,21 @@ namespace GoogleCalendarSync.Tests {
 		}
 
 		[Fact]
-		public void SkipOverdueRemindersLeavesOverdueOnesOnTheEvent() {
+		public void SkipOverdueRemindersTakesOnlyFutureOnes() {
 			Calendar calendar = new Calendar();
-			DateTime soon = DateTime.Now.AddMinutes(20);
-			Event ev = Calendar.NewEvent("Soon", soon);
-			ev.Reminders = new Event.RemindersData() { UseDefault = false, Overrides = new List<EventReminder>() { new EventReminder() { Minutes = 30, Method = "popup" } } };
-			string tag = calendar.Insert(ev).ETag;
+			Dictionary<string, string> tags = new Dictionary<string, string>();
+			foreach(DateTime start in new[] { DateTime.Now.AddMinutes(20), DateTime.Now.AddDays(5) }) {
+				Event ev = Calendar.NewEvent(start.ToString("o"), start);
+				ev.Reminders = new Event.RemindersData() { UseDefault = false, Overrides = new List<EventReminder>() { new EventReminder() { Minutes = 30, Method = "popup" } } };
+				ev = calendar.Insert(ev);
+				tags[ev.Id] = ev.ETag;
+			}
 
 			calendar.Sync.Synchronize();
 			calendar.Sync.Synchronize();
 
-			Assert.Empty(calendar.Find("Soon").Reminders);
-			Event kept = Assert.Single(calendar.Events);
-			Assert.Equal((tag, 30), (kept.ETag, kept.Reminders.Overrides.Single().Minutes));
+			Assert.Equal(new[] { 0.0, 30.0 }, calendar.Appointments.OrderBy(x => x.Start).Select(x => x.Reminders.Sum(r => r.TimeBeforeStart.TotalMinutes)));
+			Assert.All(calendar.Events, x => Assert.Equal((tags[x.Id], 30), (x.ETag, x.Reminders.Overrides.Single().Minutes)));
 		}
 
 		[Fact]

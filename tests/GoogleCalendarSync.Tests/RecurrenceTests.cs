@@ -87,6 +87,14 @@ namespace GoogleCalendarSync.Tests {
 			calendar.Sync.Synchronize();
 			Assert.Equal(AppointmentType.DeletedOccurrence, pattern.FindException(1).Type);
 			Assert.Equal("cancelled", calendar.Get(changed.Id).Status);
+
+			pattern.GetOccurrence(2).Delete();
+			calendar.Sync.Synchronize();
+			Event shortened = calendar.Get(series.Id);
+			shortened.Recurrence = new List<string>() { "RRULE:FREQ=DAILY;COUNT=2" };
+			calendar.Update(shortened);
+			calendar.Sync.Synchronize();
+			Assert.Equal(("FREQ=DAILY;COUNT=2", pattern), (pattern.RecurrenceInfo.Rule, calendar.Appointments.Single()));
 		}
 	}
 }
