@@ -1,8 +1,9 @@
 // Stand-in for the Google Calendar API v3 client and the calendar server behind it (neither can be
 // had here). Calendars live in memory, one store per service; a calendar id names a calendar that
 // starts empty. The server's work is done here: ids, ETags, If-Match, paging, which cancelled
-// events a list shows, and the ids of a series' instances. Every call hands back copies, as a round
-// trip would, so editing a returned event changes nothing until it is sent back.
+// events a list shows, and the ids of a series' instances, which are cancelled or deleted with it.
+// Every call hands back copies, as a round trip would, so editing a returned event changes nothing
+// until it is sent back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -162,7 +163,8 @@ namespace Google.Apis.Calendar.v3 {
 
 		/// <summary>
 		/// If-Match (ETagAction IfMatch, or Default for a body that carries an ETag) refuses a stale
-		/// ETag with 412 and changes nothing. Updating a series gives its instances new ETags too.
+		/// ETag with 412 and changes nothing. Updating a series gives its instances new ETags too, and
+		/// cancelling it cancels them.
 		/// </summary>
 		public class UpdateRequest : CalendarRequest<Event> {
 			readonly Event body;
@@ -184,9 +186,11 @@ namespace Google.Apis.Calendar.v3 {
 				ev.ETag = store.NewETag();
 				ev.Status = ev.Status ?? "confirmed";
 				store.Events[store.Events.IndexOf(stored)] = ev;
-				if(ev.Recurrence != null) {
-					foreach(Event instance in store.Events.Where(x => x.RecurringEventId == eventId))
+				if(ev.Recurrence != null || ev.Status == "cancelled") {
+					foreach(Event instance in store.Events.Where(x => x.RecurringEventId == eventId)) {
 						instance.ETag = store.NewETag();
+						instance.Status = ev.Status == "cancelled" ? ev.Status : instance.Status;
+					}
 				}
 				return CalendarService.Copy(ev);
 			}
@@ -201,6 +205,7 @@ namespace Google.Apis.Calendar.v3 {
 
 			private protected override string Run(CalendarStore store) {
 				store.Events.Remove(store.Find(eventId));
+				store.Events.RemoveAll(x => x.RecurringEventId == eventId);
 				return string.Empty;
 			}
 		}

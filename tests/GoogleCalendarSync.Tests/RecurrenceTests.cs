@@ -62,6 +62,13 @@ namespace GoogleCalendarSync.Tests {
 			calendar.Sync.Synchronize();
 			Assert.Equal(tags, calendar.Events.Select(x => x.ETag));
 			Assert.Equal(local, calendar.Appointments.SelectMany(x => x.GetExceptions().Prepend(x)).Select(x => (x.Type, x.Subject, x.Start, Calendar.SyncTag(x))));
+
+			pattern.Delete();
+			calendar.Sync.Synchronize();
+			calendar.Sync.Synchronize();
+			Assert.Equal("cancelled", calendar.Get(weekly.Id).Status);
+			Assert.DoesNotContain(calendar.Events, x => x.RecurringEventId == weekly.Id && x.Status != "cancelled");
+			Assert.DoesNotContain(calendar.Appointments, x => x.Subject == "Weekly");
 		}
 
 		[Fact]
