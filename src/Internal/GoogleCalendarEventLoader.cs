@@ -36,13 +36,13 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 					ProgressTracker?.ReportReadEvents(events.Items.Count);
 					pageToken = events.NextPageToken;
 				}
-				catch (System.Threading.Tasks.TaskCanceledException) {
+				catch (System.Threading.Tasks.TaskCanceledException) when (cancellationToken.IsCancellationRequested) {
 				}
 				catch (Google.GoogleApiException ex) {
-					// An API error stops paging. The events loaded so far are returned, and the
-					// message is kept for the caller.
+					// An API error stops paging. The message is kept and the error is thrown to the
+					// caller, since a partial list would read as events deleted on Google.
 					LastErrorMessage = ex.Message;
-					break;
+					throw;
 				}
 			} while (pageToken != null);
 			return allEvents;
@@ -66,11 +66,11 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 					ProgressTracker?.ReportReadEvents(events.Items.Count);
 					pageToken = events.NextPageToken;
 				}
-				catch (System.Threading.Tasks.TaskCanceledException) {
+				catch (System.Threading.Tasks.TaskCanceledException) when (cancellationToken.IsCancellationRequested) {
 				}
 				catch (Google.GoogleApiException ex) {
 					LastErrorMessage = ex.Message;
-					break;
+					throw;
 				}
 			} while (pageToken != null);
 			return result;
