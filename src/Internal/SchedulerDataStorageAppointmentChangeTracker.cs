@@ -47,18 +47,20 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		}
 
 		/// <summary>
-		/// Only the first object in the arguments is handled. Deleted occurrences are recorded
-		/// through the Type change handler instead.
+		/// Every object in the arguments is handled. Deleted occurrences are recorded through the
+		/// Type change handler instead.
 		/// </summary>
 		void OnAppointmentsDeleted(object sender, PersistentObjectsEventArgs e) {
-			Appointment apt = e.Objects[0] as Appointment;
-			if (apt.Type == AppointmentType.DeletedOccurrence || apt.Type == AppointmentType.Exception) return;
-			AddDeletedEvent(apt);
+			foreach(Appointment apt in e.Objects) {
+				if (apt.Type == AppointmentType.DeletedOccurrence || apt.Type == AppointmentType.Exception) continue;
+				AddDeletedEvent(apt);
+			}
 		}
 		void OnAppointmentsChanged(object sender, PersistentObjectsEventArgs e) {
-			Appointment apt = e.Objects[0] as Appointment;
-			if (apt.Type == AppointmentType.DeletedOccurrence) return;
-			AddChangedEvent(apt);
+			foreach(Appointment apt in e.Objects) {
+				if (apt.Type == AppointmentType.DeletedOccurrence) continue;
+				AddChangedEvent(apt);
+			}
 		}
 
 		/// <summary>
