@@ -74,7 +74,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		/// </summary>
 		public static EventDateTime GetEventDate(bool allDay, DateTime dateTime, TimeZoneEngine tze, string timeZoneId) {
 			if (allDay)
-				return new EventDateTime() { Date = dateTime.ToString("yyyy-MM-dd") };
+				return new EventDateTime() { Date = dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) };
 			dateTime = tze.FromOperationTime(dateTime, TimeZoneEngine.Local.Id);
 			var timeZone = string.IsNullOrEmpty(timeZoneId) ? null : IANAToTimeZoneIdConverter.ConvertToIANATimeZone(timeZoneId);
 			return new EventDateTime() { DateTime = dateTime, TimeZone = timeZone };
@@ -85,7 +85,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		/// </summary>
 		public static EventDateTime GetEventDate(bool allDay, DateTime dateTime, string ianaTimeZoneId) {
 			if (allDay)
-				return new EventDateTime() { Date = dateTime.ToString("yyyy-MM-dd") };
+				return new EventDateTime() { Date = dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) };
 			return new EventDateTime() { DateTime = dateTime, TimeZone = ianaTimeZoneId };
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using DevExpress.XtraScheduler;
@@ -60,6 +61,20 @@ namespace GoogleCalendarSync.Tests {
 			Appointment pulled = Assert.Single(other.Appointments);
 			Assert.Equal((2, 1, 5, 12.5m), ((int)pulled.LabelKey, (int)pulled.StatusKey, (int)pulled.ResourceId, (decimal)pulled.CustomFields["Price"]));
 			Assert.Null(pulled.CustomFields["Note"]);
+
+			// An all-day date is written in the Gregorian calendar whatever the current culture.
+			Appointment holiday = calendar.Add("Holiday", Calendar.Day.Date);
+			holiday.AllDay = true;
+			holiday.End = Calendar.Day.Date.AddDays(1);
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+			try {
+				calendar.Sync.Synchronize();
+			} finally {
+				CultureInfo.CurrentCulture = culture;
+			}
+			Event holidayEvent = calendar.Get(Calendar.SyncId(holiday));
+			Assert.Equal(("2030-03-04", "2030-03-05"), (holidayEvent.Start.Date, holidayEvent.End.Date));
 		}
 
 		[Fact]
