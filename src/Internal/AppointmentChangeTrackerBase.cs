@@ -83,10 +83,12 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		}
 		/// <summary>
 		/// Replaces both dictionaries with the ones held by the saved state, so later edits go into
-		/// the state's own objects.
+		/// the state's own objects. The old ones are cleared first unless the state already holds
+		/// them.
 		/// </summary>
 		public void Assign(SynchronizationState state) {
-			Reset();
+			if (state.UpdatedEventInfos != ChangedEvents && state.DeletedEventInfos != DeletedEvents)
+				Reset();
 			ChangedEvents = state.UpdatedEventInfos;
 			DeletedEvents = state.DeletedEventInfos;
 			LastSyncDate = state.LastSyncDate;
