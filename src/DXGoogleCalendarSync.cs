@@ -225,6 +225,10 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			AppointmentChangeTracker.Assign(syncState);
 		}
 		protected override void Dispose(bool disposing) {
+			if(disposing) {
+				UnsubscribeAppointmentChangeTrackerEvents(AppointmentChangeTracker);
+				AppointmentChangeTracker?.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 
