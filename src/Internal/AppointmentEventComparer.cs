@@ -59,6 +59,10 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 			// A missing reminder block counts as no overrides, so an appointment without reminders
 			// still matches.
 			IList<EventReminder> overrides = evReminders?.Overrides ?? new List<EventReminder>();
+			// With UseDefault the event stands for the calendar's default offsets, as the mapper
+			// reads it.
+			if (evReminders?.UseDefault == true && options.DefaultTimeBeforeStart != null)
+				overrides = options.DefaultTimeBeforeStart.Select(x => new EventReminder() { Minutes = (int)x.TotalMinutes }).ToList();
 			IList<EventReminder> evReminderOverrides = overrides;
 
 			DateTime nowTime = options.TimeZoneEngine.ToOperationTimeFromUtc(DateTime.UtcNow);
