@@ -4,13 +4,12 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
 using DevExpress.XtraScheduler.GoogleCalendar.Internal;
 using DevExpress.XtraScheduler.GoogleCalendar.ToolboxIcons;
-using GTaskCancellationToken = System.Threading.CancellationToken;
-using TimeZoneEngineLegacy = DevExpress.XtraScheduler.Native.TimeZoneEngine;
 
 namespace DevExpress.XtraScheduler.GoogleCalendar {
 	[DXToolboxItem(false)]
@@ -76,7 +75,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 		{ get; set; }
 		internal DebugHelper DebugHelper { get; set; }
 
-		TimeZoneEngineLegacy TimeZoneEngine {
+		Native.TimeZoneEngine TimeZoneEngine {
 			get {
 				DevExpress.XtraScheduler.Internal.IInternalSchedulerStorageBase internalStorage = Storage as DevExpress.XtraScheduler.Internal.IInternalSchedulerStorageBase;
 				return internalStorage == null ? null : internalStorage.TimeZoneEngine;
@@ -85,7 +84,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 
 		List<TimeSpan> DefaultTimeBeforeStart { get; set; }
 
-		TimeZoneEngineLegacy Internal.IStorageOptions.TimeZoneEngine { get { return TimeZoneEngine; } }
+		Native.TimeZoneEngine Internal.IStorageOptions.TimeZoneEngine { get { return TimeZoneEngine; } }
 		AppointmentCustomFieldMappingCollection Internal.IStorageOptions.CustomFieldMapping { get { return Storage?.Appointments?.CustomFieldMappings; } }
 		List<TimeSpan> Internal.IStorageOptions.DefaultTimeBeforeStart { get { return DefaultTimeBeforeStart; } }
 
@@ -169,7 +168,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			if(!CanSync()) return;
 			AppointmentChangeTracker?.Suspend();
 			try {
-				await SyncCore(GTaskCancellationToken.None);
+				await SyncCore(CancellationToken.None);
 			} finally {
 				AppointmentChangeTracker?.Resume();
 			}
@@ -233,12 +232,12 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 		}
 
 
-		internal virtual async Task<IEnumerable<Google.Apis.Calendar.v3.Data.Event>> LoadEventsAsync(ProgressTracker progressTracker, GTaskCancellationToken cancellationToken) {
+		internal virtual async Task<IEnumerable<Google.Apis.Calendar.v3.Data.Event>> LoadEventsAsync(ProgressTracker progressTracker, CancellationToken cancellationToken) {
 			GoogleCalendarEventLoader eventLoader = new GoogleCalendarEventLoader(CalendarServiceInternal, progressTracker);
 			return await eventLoader.LoadEventsAsync(CalendarId, cancellationToken);
 		}
 
-		internal virtual IEnumerable<Google.Apis.Calendar.v3.Data.Event> LoadEvents(ProgressTracker progressTracker, GTaskCancellationToken cancellationToken) {
+		internal virtual IEnumerable<Google.Apis.Calendar.v3.Data.Event> LoadEvents(ProgressTracker progressTracker, CancellationToken cancellationToken) {
 			// Injected events replace the network load in the synchronous path only.
 			if(DebugHelper?.InjectedEvents != null) {
 				return DebugHelper.InjectedEvents;
@@ -265,13 +264,13 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 
 			ProgressTracker progressTracker = new ProgressTracker(RaiseProgressChanged);
 
-			IEnumerable<Google.Apis.Calendar.v3.Data.Event> events = LoadEvents(progressTracker, GTaskCancellationToken.None);
+			IEnumerable<Google.Apis.Calendar.v3.Data.Event> events = LoadEvents(progressTracker, CancellationToken.None);
 			DebugHelper?.CollectEvents(events);
 			UpdateDefaultTimeBeforeStart();
-			SyncStorageCore(events, progressTracker, GTaskCancellationToken.None);
+			SyncStorageCore(events, progressTracker, CancellationToken.None);
 		}
 
-		async Task SyncCore(GTaskCancellationToken cancellationToken) {
+		async Task SyncCore(CancellationToken cancellationToken) {
 			if(CalendarServiceInternal == null) {
 				return;
 			}
@@ -290,7 +289,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			SyncStorageCore(events, progressTracker, cancellationToken);
 		}
 
-		void SyncStorageCore(IEnumerable<Google.Apis.Calendar.v3.Data.Event> events, ProgressTracker progressTracker, GTaskCancellationToken cancellationToken) {
+		void SyncStorageCore(IEnumerable<Google.Apis.Calendar.v3.Data.Event> events, ProgressTracker progressTracker, CancellationToken cancellationToken) {
 			progressTracker.StartObtainEventsStage();
 
 			HashSet<string> eventIdSet = new HashSet<string>();
