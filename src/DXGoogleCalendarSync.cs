@@ -305,7 +305,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			// Starts with every id that has a pending local deletion. Ids seen in this load are
 			// removed, so CleanDeletedEvents receives only records whose event was absent from the
 			// feed.
-			HashSet<string> keepHashEvents = new HashSet<string>(AppointmentChangeTracker.DeletedEvents.Select(x => x.Key));
+			HashSet<string> eventIdToCleanSet = new HashSet<string>(AppointmentChangeTracker.DeletedEvents.Select(x => x.Key));
 			int syncedEventCount = 0;
 
 			// Loads Google Events, classify them by event type, and track deleted events.
@@ -332,7 +332,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 				// event after the local deletion.
 				bool isDeletePending = AppointmentChangeTracker.DeletedEvents.TryGetValue(gEvent.Id, out gETagBeforeLocalDeletion); // was appointment deleted? gETagBeforeLocalDeletion
 				if(isDeletePending) {
-					keepHashEvents.Remove(gEvent.Id);
+					eventIdToCleanSet.Remove(gEvent.Id);
 					if(gEvent.ETag != gETagBeforeLocalDeletion) { //conflict
 						// Only events outside a series can be brought back here. If the host
 						// accepts Google's version, or no ConflictDetected handler is attached,
@@ -372,7 +372,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 								if(!eventIdSet.Contains(restoreEv.Id)) {
 									eventIdSet.Add(restoreEv.Id);
 									if(AppointmentChangeTracker.DeletedEvents.ContainsKey(restoreEv.Id)) {
-										keepHashEvents.Remove(restoreEv.Id);
+										eventIdToCleanSet.Remove(restoreEv.Id);
 										evPat.RegisterShouldRestoreException(restoreEv);
 									} else {
 										filteredEvents.Add(restoreEv.Id, restoreEv);
@@ -400,7 +400,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 					}
 				}
 			}
-			AppointmentChangeTracker.CleanDeletedEvents(keepHashEvents);
+			AppointmentChangeTracker.CleanDeletedEvents(eventIdToCleanSet);
 
 			IList<Appointment> allAppointments = ExpandAppointment(Storage);
 			// Only normal appointments and patterns start as new events. Exceptions of a new
@@ -543,14 +543,14 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			return expandAppointments;
 		}
 
-		void DeleteAppointments(IEnumerable<Appointment> appointmentsToDelete, ProgressTracker progressBuilder) {
+		void DeleteAppointments(IEnumerable<Appointment> appointmentsToDelete, ProgressTracker progressTracker) {
 			foreach(Appointment apt in appointmentsToDelete) {
 				apt.Delete();
-				progressBuilder?.ReportObjectProcessed(true);
+				progressTracker?.ReportObjectProcessed(true);
 			}
 		}
 
-		void CreateEventsFor(IEnumerable<Appointment> appointments, ProgressTracker progressBuilder) {
+		void CreateEventsFor(IEnumerable<Appointment> appointments, ProgressTracker progressTracker) {
 			foreach(Appointment apt in appointments) {
 				if(RaiseFilterAppointments(apt, null)) {
 					Google.Apis.Calendar.v3.Data.Event gEvent = new Google.Apis.Calendar.v3.Data.Event();
@@ -560,15 +560,15 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 						AppointmentHelper.SetSyncId(apt, this, insertedEvent.Id);
 						AppointmentHelper.SetSyncTag(apt, this, insertedEvent.ETag);
 						if(apt.Type == AppointmentType.Pattern) {
-							CreateEventsFor(apt.GetExceptions(), progressBuilder);
+							CreateEventsFor(apt.GetExceptions(), progressTracker);
 						}
 					}
 				}
-				progressBuilder?.ReportObjectProcessed(true);
+				progressTracker?.ReportObjectProcessed(true);
 			}
 		}
 
-		void DeleteEvents(IEnumerable<Google.Apis.Calendar.v3.Data.Event> eventsToDelete, Dictionary<string, AppointmentEventSyncItem> patternCache, ProgressTracker progressBuilder) {
+		void DeleteEvents(IEnumerable<Google.Apis.Calendar.v3.Data.Event> eventsToDelete, Dictionary<string, AppointmentEventSyncItem> patternCache, ProgressTracker progressTracker) {
 			foreach(Google.Apis.Calendar.v3.Data.Event gEvent in eventsToDelete) {
 				if(!string.IsNullOrEmpty(gEvent.RecurringEventId)) {
 					AppointmentEventSyncItem pattern = null;
@@ -579,12 +579,12 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 						// plain occurrence, the event is instead confirmed again as a changed
 						// occurrence.
 						if(occurrenceIndex < 0) {
-							progressBuilder?.ReportObjectProcessed(true);
+							progressTracker?.ReportObjectProcessed(true);
 							DeleteEvent(gEvent);
 							continue;
 						} else {
-							Appointment destAposition = parentApt.GetOccurrence(occurrenceIndex);
-							if(destAposition.IsOccurrence) {
+							Appointment destAppointment = parentApt.GetOccurrence(occurrenceIndex);
+							if(destAppointment.IsOccurrence) {
 								try {
 									Appointment newExceptionAppointment = parentApt.CreateException(AppointmentType.ChangedOccurrence, occurrenceIndex);
 									AssignAppointmentToEvent(gEvent, newExceptionAppointment);
@@ -599,7 +599,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 									}
 									AppointmentHelper.SetSyncId(newExceptionAppointment, this, updatedGEvent.Id);
 									AppointmentHelper.SetSyncTag(newExceptionAppointment, this, updatedGEvent.ETag);
-									progressBuilder?.ReportObjectProcessed(true);
+									progressTracker?.ReportObjectProcessed(true);
 									AppointmentChangeTracker.MarkProcessed(gEvent.Id);
 								} catch(Exception ex) {
 									if(!RaiseOnException(ex))
@@ -614,8 +614,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			}
 		}
 
-		void SynchronizeAppointmentEventPairs(List<AppointmentEventSyncItem> appointmentEvenPairList, Dictionary<string, AppointmentEventSyncItem> patternCache, ProgressTracker progressTracker, bool forceAssign = false) {
-			foreach(AppointmentEventSyncItem apEv in appointmentEvenPairList) {
+		void SynchronizeAppointmentEventPairs(List<AppointmentEventSyncItem> appointmentEventPairList, Dictionary<string, AppointmentEventSyncItem> patternCache, ProgressTracker progressTracker, bool forceAssign = false) {
+			foreach(AppointmentEventSyncItem apEv in appointmentEventPairList) {
 				try {
 					// Each pair is handled independently. A failure handled by OnException skips
 					// only that pair and leaves it unmarked.
@@ -634,9 +634,9 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			Appointment apt = apEv.Appointment;
 			Google.Apis.Calendar.v3.Data.Event gEvent = apEv.Event;
 			bool ignoreConflict = false;
-			bool needSyn = true; // need to sync appointment/Event pair
+			bool needSync = true; // need to sync appointment/Event pair
 
-			string syId = AppointmentHelper.GetSyncId(apt, this);
+			string syncId = AppointmentHelper.GetSyncId(apt, this);
 
 			//------------------------handle event as occurrence in master pattern-----
 			if(apEv.AppointmentClone != null && !string.IsNullOrEmpty(gEvent.RecurringEventId)) {
@@ -651,7 +651,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 					AssignEventToAppointment(ex, gEvent);
 				}
 
-				AppointmentHelper.SetSyncId(ex, this, syId);
+				AppointmentHelper.SetSyncId(ex, this, syncId);
 				AppointmentHelper.SetSyncTag(ex, this, gEvent.ETag);
 				return;
 			}
@@ -661,18 +661,18 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			// are always taken.
 			if(AppointmentHelper.GetSyncTag(apt, this) != gEvent.ETag) { //tag in code different from gEvent.Etag //syn with GCalendar
 				// conflict checking, if both this event and ap are changed, determined by the event tag change
-				if(AppointmentChangeTracker.ChangedEvents.ContainsKey(syId)
-					|| AppointmentChangeTracker.DeletedEvents.ContainsKey(syId)) {
+				if(AppointmentChangeTracker.ChangedEvents.ContainsKey(syncId)
+					|| AppointmentChangeTracker.DeletedEvents.ContainsKey(syncId)) {
 					ignoreConflict = RaiseConflictDetected(apt, gEvent, ConflictOperationType.Edit);
 				} else { //no conflict
 					ignoreConflict = true;
 				}
 			} else if(!forceAssign && Compare(apt, gEvent)) {
-				needSyn = false; //  if forceAssign , ignore sync apt without changing
+				needSync = false; //  if forceAssign , ignore sync apt without changing
 			}
 
 			bool occurrenceChanged = false;
-			if(needSyn) { // if needed, sync the apt;
+			if(needSync) { // if needed, sync the apt;
 				if(ignoreConflict) {
 
 					// Changed occurrences are cloned before the pattern is overwritten with the
@@ -700,7 +700,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 					}
 				}
 			}
-			progress.ReportPairProcessed(needSyn);
+			progress.ReportPairProcessed(needSync);
 
 			// if it is needed, synchronize exceptions ( deleted, new Exceptions, EventExceptions, RestoreExceptions)
 			if(apt.Type == AppointmentType.Pattern) {
@@ -709,8 +709,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 				// The loop runs backwards because items are removed by index inside it. An event
 				// with no matching occurrence index is dropped and marked processed.
 				for(int i = apEv.RestoreExceptions.Count - 1; i >= 0; i--) {
-					Google.Apis.Calendar.v3.Data.Event gEvenFromCollection = apEv.RestoreExceptions[i];
-					int occurrenceIndex = EventHelper.CalcChangeOccurrenceIndex(apt, gEvenFromCollection, TimeZoneEngine);
+					Google.Apis.Calendar.v3.Data.Event gEventFromCollection = apEv.RestoreExceptions[i];
+					int occurrenceIndex = EventHelper.CalcChangeOccurrenceIndex(apt, gEventFromCollection, TimeZoneEngine);
 					if(occurrenceIndex >= 0) {
 						Appointment ex = apt.FindException(occurrenceIndex);
 						if(ex == null) {
@@ -719,21 +719,21 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 							notSyncApt.Remove(ex);
 						}
 						string gETag = string.Empty;
-						if(AppointmentChangeTracker.DeletedEvents.TryGetValue(gEvenFromCollection.Id, out gETag)) {
+						if(AppointmentChangeTracker.DeletedEvents.TryGetValue(gEventFromCollection.Id, out gETag)) {
 							if(occurrenceChanged) {
 								// new eTag. that comes from updating recurrence event
-								AppointmentHelper.SetSyncTag(ex, this, gEvenFromCollection.ETag);
+								AppointmentHelper.SetSyncTag(ex, this, gEventFromCollection.ETag);
 							} else {
 								// original eTag
 								AppointmentHelper.SetSyncTag(ex, this, gETag);
 							}
-							AppointmentHelper.SetSyncId(ex, this, gEvenFromCollection.Id);
+							AppointmentHelper.SetSyncId(ex, this, gEventFromCollection.Id);
 							apEv.RestoreExceptions.RemoveAt(i);
-							apEv.Exceptions.Add(new AppointmentEventSyncItem(ex, gEvenFromCollection, TimeZoneEngine)); //sync exceptions
+							apEv.Exceptions.Add(new AppointmentEventSyncItem(ex, gEventFromCollection, TimeZoneEngine)); //sync exceptions
 						}
 					} else {
 						apEv.RestoreExceptions.RemoveAt(i);
-						AppointmentChangeTracker.MarkProcessed(gEvenFromCollection.Id);
+						AppointmentChangeTracker.MarkProcessed(gEventFromCollection.Id);
 					}
 				}
 				for(int i = apEv.NewEventExceptions.Count - 1; i >= 0; i--) {
