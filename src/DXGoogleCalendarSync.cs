@@ -19,8 +19,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 		#region Constants
 
 		/// <summary>
-		/// These values must match the DefaultValue attributes below so the designer leaves
-		/// unchanged names out of generated code.
+		/// The DefaultValue attributes below name these values so the designer leaves unchanged
+		/// names out of generated code.
 		/// </summary>
 		internal const string DefaultSyncIdPropertyName = "gId";
 
@@ -34,9 +34,9 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 
 		#region Properties
 
-		[DefaultValue("gId")]
+		[DefaultValue(DefaultSyncIdPropertyName)]
 		public string CustomFieldIdPropertyName { get; set; } = DefaultSyncIdPropertyName;
-		[DefaultValue("etag")]
+		[DefaultValue(DefaultSyncTagPropertyName)]
 		public string CustomFieldETagPropertyName { get; set; } = DefaultSyncTagPropertyName;
 		[DefaultValue(true)]
 		public bool SkipOverdueReminders { get; set; } = true;
@@ -306,7 +306,6 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			// removed, so CleanDeletedEvents receives only records whose event was absent from the
 			// feed.
 			HashSet<string> eventIdToCleanSet = new HashSet<string>(AppointmentChangeTracker.DeletedEvents.Select(x => x.Key));
-			int syncedEventCount = 0;
 
 			// Loads Google Events, classify them by event type, and track deleted events.
 			foreach(Google.Apis.Calendar.v3.Data.Event gEvent in events) {
@@ -326,7 +325,6 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 				// the method can return false indicating that the conflict should be ignored, and the event should not be restored on the local side.
 
 				string gETagBeforeLocalDeletion = string.Empty;
-				syncedEventCount++;
 				// DeletedEvents maps each event id whose appointment was deleted locally to the
 				// ETag the event had at that moment. A different ETag now means Google changed the
 				// event after the local deletion.
@@ -367,7 +365,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 								// pending local deletion, it is queued to be restored on the
 								// pattern. Otherwise it is treated like any loaded event.
 								Google.Apis.Calendar.v3.Data.Event restoreEv = EventHelper.CreateExDateEvent(gEvent, exDate,
-									((DevExpress.XtraScheduler.iCalendar.Components.TimeZoneDateTimePropertyBase)info.ExceptionDates).TimeZoneIdentifier, TimeZoneEngine);
+									info.ExceptionDates.TimeZoneIdentifier, TimeZoneEngine);
 
 								if(!eventIdSet.Contains(restoreEv.Id)) {
 									eventIdSet.Add(restoreEv.Id);
@@ -479,7 +477,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 		#region Google Calendar event exchange
 		Google.Apis.Calendar.v3.Data.Event DeleteEvent(Google.Apis.Calendar.v3.Data.Event gEvent) {
 			try {
-				Google.Apis.Calendar.v3.Data.Event eventDeleted = DeleteEventCore(gEvent);
+				DeleteEventCore(gEvent);
 				// An event is marked processed only when the cancel succeeds. A failure handled by
 				// OnException returns null and leaves it pending.
 				AppointmentChangeTracker.MarkProcessed(gEvent.Id);
@@ -502,7 +500,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			return request.Execute();
 		}
 		protected virtual Google.Apis.Calendar.v3.Data.Event DeleteEventAsException(Google.Apis.Calendar.v3.Data.Event gEvent) {
-			string result = CalendarServiceInternal.Events.Delete(CalendarId, gEvent.Id).Execute();
+			CalendarServiceInternal.Events.Delete(CalendarId, gEvent.Id).Execute();
 			return null;
 		}
 		protected virtual Google.Apis.Calendar.v3.Data.Event InsertEvent(Google.Apis.Calendar.v3.Data.Event gEvent) {
@@ -839,13 +837,11 @@ namespace DevExpress.XtraScheduler.GoogleCalendar {
 			return CalendarServiceInternal != null && Storage != null && !string.IsNullOrEmpty(CalendarId);
 		}
 		void CreateAppointmentsFor(IEnumerable<Google.Apis.Calendar.v3.Data.Event> events, Dictionary<string, AppointmentEventSyncItem> patternCache, ProgressTracker progress) {
-			int processedEventsCount = 0;
 			Dictionary<string, List<Google.Apis.Calendar.v3.Data.Event>> waitEvents =
 				new Dictionary<string, List<Google.Apis.Calendar.v3.Data.Event>>();
 			foreach(Google.Apis.Calendar.v3.Data.Event gEvent in events) {
 				try {
 
-					processedEventsCount++;
 					// Progress is reported before filtering, so filtered events are counted as
 					// processed.
 					progress?.ReportObjectProcessed(true);
