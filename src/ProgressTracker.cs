@@ -46,7 +46,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		/// </summary>
 		public void ReportReadEvents(int count) {
 			Detail.EventReadCount += count;
-			int sumCount = (count == 0) ? 1 : ((int)(Detail.EventReadCount / count));
+			int sumCount = (count == 0) ? 1 : (Detail.EventReadCount / count);
 			sumCount = Math.Max(sumCount, 10);
 			int oldProgressPercent = (int)(Detail.TotalProgress * 100);
 			Detail.TotalProgress += (0.5 - Detail.TotalProgress) / sumCount;

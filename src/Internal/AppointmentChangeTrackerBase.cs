@@ -18,8 +18,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		public static AppointmentChangeTrackerBase Create(ISchedulerStorageBase storage, IStorageOptions optionsContext) {
 			if (storage == null)
 				return new EmptyAppointmentChangeTracker(storage);
-			SchedulerStorageBase baseStorage = storage as SchedulerStorageBase;
-			if (baseStorage != null) {
+			if (storage is SchedulerStorageBase) {
 				return new SchedulerStorageAppointmentChangeTracker(storage, optionsContext);
 			}
 			else {

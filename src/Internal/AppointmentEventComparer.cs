@@ -58,12 +58,11 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 			IList<Reminder> aptReminders = apt.Reminders;
 			// A missing reminder block counts as no overrides, so an appointment without reminders
 			// still matches.
-			IList<EventReminder> overrides = evReminders?.Overrides ?? new List<EventReminder>();
+			IList<EventReminder> evReminderOverrides = evReminders?.Overrides ?? new List<EventReminder>();
 			// With UseDefault the event stands for the calendar's default offsets, as the mapper
 			// reads it.
 			if (evReminders?.UseDefault == true && options.DefaultTimeBeforeStart != null)
-				overrides = options.DefaultTimeBeforeStart.Select(x => new EventReminder() { Minutes = (int)x.TotalMinutes }).ToList();
-			IList<EventReminder> evReminderOverrides = overrides;
+				evReminderOverrides = options.DefaultTimeBeforeStart.Select(x => new EventReminder() { Minutes = (int)x.TotalMinutes }).ToList();
 
 			DateTime nowTime = options.TimeZoneEngine.ToOperationTimeFromUtc(DateTime.UtcNow);
 			DateTime aptStart = apt.Start;
@@ -79,7 +78,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 
 			// Both lists are sorted by offset so that entries can be compared pairwise by
 			// position.
-			List<Reminder> sortedAptReminders = aptReminders.Select(x => x).OrderBy(x => x.TimeBeforeStart).ToList();
+			List<Reminder> sortedAptReminders = aptReminders.OrderBy(x => x.TimeBeforeStart).ToList();
 			List<EventReminder> sortedEvOverrides = filteredOverrides.OrderBy(x => x.Minutes).ToList();
 			if (aptReminders.Count != sortedEvOverrides.Count)
 				return false;

@@ -59,8 +59,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 				if (apt.Type == AppointmentType.Normal)
 					((IInternalAppointment)apt).SetTypeCore(AppointmentType.Pattern);
 				apt.RecurrenceInfo.Start = apt.Start;
-				EventHelper.EventRecurrenceInfo evRucurrenceInfo = EventHelper.GetEventRecurrenceInfo(ev);
-				iCS.iCalendarHelper.ApplyRecurrenceRule(evRucurrenceInfo.RecurrenceRule, apt.TimeZoneId, apt.RecurrenceInfo);
+				EventHelper.EventRecurrenceInfo evRecurrenceInfo = EventHelper.GetEventRecurrenceInfo(ev);
+				iCS.iCalendarHelper.ApplyRecurrenceRule(evRecurrenceInfo.RecurrenceRule, apt.TimeZoneId, apt.RecurrenceInfo);
 				// Exceptions are dropped because the rule from the event replaces the local
 				// pattern.
 				apt.DeleteExceptions();
@@ -171,12 +171,11 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 					// UseDefault is set to false again, because an event that came from the
 					// service may already have it true.
 					ev.Reminders.UseDefault = false;
-					var revReminders = ev.Reminders.Overrides;
 					foreach (Reminder reminder in apt.Reminders) {
 						// Each reminder becomes a popup, with the minutes truncated as in the
 						// comparer.
 						EventReminder evReminder = new EventReminder() { Minutes = ((int)reminder.TimeBeforeStart.TotalMinutes), Method = "popup" };
-						revReminders.Add(evReminder);
+						ev.Reminders.Overrides.Add(evReminder);
 					}
 				}
 				else {
@@ -209,7 +208,7 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		/// </summary>
 		static int ? GetExtendedField(Event ev, string name) {
 			string value = GetExtendedFieldStringValue(ev, name);
-			if (string.IsNullOrEmpty(value)) return null; ;
+			if (string.IsNullOrEmpty(value)) return null;
 			int result;
 			if (!int.TryParse(value, out result))
 				return null;
@@ -249,7 +248,6 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		/// </summary>
 		static void AssignCustomFields(CustomFieldCollection fields, Event ev, IStorageOptions optionsContext) {
 			AppointmentCustomFieldMappingCollection mappings = optionsContext.CustomFieldMapping;
-			int count = fields.Count;
 			for (int index = 0; index < mappings.Count; index++) {
 				MappingBase map = mappings[index];
 				string name = map.Name;

@@ -76,8 +76,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 			this.NewEventExceptions = list;
 
 			list = new List<Event>();
-			foreach(var invalidatedEventId in this.RestoreExceptions) {
-				Event invalidatedEvent = EventHelper.IsExceptionDateEvent(invalidatedEventId) ? invalidatedEventId : getEvent(invalidatedEventId.Id);
+			foreach(var restoreEvent in this.RestoreExceptions) {
+				Event invalidatedEvent = EventHelper.IsExceptionDateEvent(restoreEvent) ? restoreEvent : getEvent(restoreEvent.Id);
 				list.Add(invalidatedEvent);
 			}
 			this.RestoreExceptions = list;

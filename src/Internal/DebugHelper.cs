@@ -68,10 +68,10 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 			e.Handled = true;
 		}
 
-		void CollectErrorEvent(string id, Event patternEvent) {
+		void CollectErrorEvent(string id, Event gEvent) {
 			if (CollectedErrorEventsIdCache.ContainsKey(id))
 				return;
-			CollectedErrorEventsIdCache.Add(id, patternEvent);
+			CollectedErrorEventsIdCache.Add(id, gEvent);
 		}
 
 		void RegisterExceptionHandler(DXGoogleCalendarSync sync) {

@@ -44,8 +44,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		/// <summary>
 		/// Searches change occurrence index of pattern.
 		/// </summary>
-		/// <param name="pattern">Unmodifed pattern appointment</param>
-		/// <param name="changeOccurrence">Change occurrence patern</param>
+		/// <param name="pattern">Unmodified pattern appointment</param>
+		/// <param name="changeOccurrence">Changed occurrence event</param>
 		/// <returns>Change occurrence index </returns>
 		public static int CalcChangeOccurrenceIndex(Appointment pattern, Event changeOccurrence, TimeZoneEngine tze) {
 			// The index is looked up by the occurrence's original start, not by its moved start.
@@ -55,8 +55,8 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		/// <summary>
 		/// Searches changed occurrence index of pattern.
 		/// </summary>
-		/// <param name="pattern">Unmodifed pattern appointment</param>
-		/// <param name="originalStart">Original occurrence start owned by change occurrence patern</param>
+		/// <param name="pattern">Unmodified pattern appointment</param>
+		/// <param name="originalStart">Original occurrence start of the changed occurrence</param>
 		/// <returns>Changed occurrence index </returns>
 		public static int CalcChangedOccurrenceIndex(Appointment pattern, EventDateTime originalStart, TimeZoneEngine tze) {
 			var calculator = OccurrenceCalculator.CreateInstance(pattern.RecurrenceInfo, tze.OperationTimeZone);

@@ -24,7 +24,6 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		void OnAppointmentsDeleted(object sender, PersistentObjectsEventArgs e) {
 			foreach(Appointment apt in e.Objects) {
 				string gId = AppointmentHelper.GetSyncId(apt, OptionsContext);
-				string eTag = AppointmentHelper.GetSyncTag(apt, OptionsContext);
 				// Appointments without a sync id were never uploaded and are left out.
 				if (!string.IsNullOrEmpty(gId)) {
 					if (apt.Type == AppointmentType.Exception)
@@ -39,7 +38,6 @@ namespace DevExpress.XtraScheduler.GoogleCalendar.Internal {
 		void OnAppointmentsChanged(object sender, PersistentObjectsEventArgs e) {
 			foreach(Appointment apt in e.Objects) {
 				string gId = AppointmentHelper.GetSyncId(apt, OptionsContext);
-				string eTag = AppointmentHelper.GetSyncTag(apt, OptionsContext);
 				if ((apt.Type != AppointmentType.DeletedOccurrence) && !string.IsNullOrEmpty(gId)) {
 					AddChangedEvent(apt);
 				}

@@ -1,6 +1,6 @@
 namespace DevExpress.XtraScheduler.GoogleCalendar.ToolboxIcons {
 	/// <summary>
-	/// Empty marker type; it has no members and is not referenced from the code here.
+	/// Empty marker type that the ToolboxBitmap attribute of DXGoogleCalendarSync names.
 	/// </summary>
 	internal class ToolboxIconsRootNS {
 	}
